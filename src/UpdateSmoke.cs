@@ -61,7 +61,7 @@ static class UpdateSmoke
             // This runs even when the traversal check throws, so no temp folder is left behind.
             Directory.Delete(temp, true);
         }
-        var announce = JsonSerializer.SerializeToUtf8Bytes(new { type = "dranera", version = 1, kind = "online", nonce = Guid.NewGuid().ToString() });
+        var announce = JsonSerializer.SerializeToUtf8Bytes(new { app = "dranera", version = 1, type = "online", deviceId = Guid.NewGuid().ToString() });
         // A private LAN address passes, a public address fails, and an empty object fails even
         // from a LAN address.
         if (!OnlineListener.Valid(announce, IPAddress.Parse("192.168.1.100")) ||
