@@ -91,8 +91,8 @@ internal sealed class FinderFixture : IDisposable
                         else throw new Exception("Unexpected action");
                     }
                     // The expiry is 30 seconds from now while ringing and 0 otherwise.
-                    body2 = new { exists = Ringing, ringing = Ringing, activeLocalAlarm = Ringing,
-                        expiresAtMs = Ringing ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 30000 : 0L };
+                    body2 = new { ringing = Ringing, sound = Ringing, vibrating = Ringing,
+                        expiresAt = Ringing ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 30000 : 0L };
                 }
             }
             else { context.Response.StatusCode = 404; body2 = new { }; }
