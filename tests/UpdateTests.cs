@@ -1,3 +1,5 @@
+using System.IO.Compression;
+
 namespace DraneRa.Tests;
 
 public class UpdateTests
@@ -5,4 +7,27 @@ public class UpdateTests
     [Fact]
     public void UpdateSmokePassesOnTheSignedManifest() =>
         Assert.Equal(0, UpdateSmoke.Run(Path.Combine(AppContext.BaseDirectory, "data", "update-manifest.json")));
+
+    [Fact]
+    public void ExtractUnpacksAGoodPackageAndWritesNothingOfABadOne()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            string Package(params string[] names)
+            {
+                string path = Path.Combine(folder, Guid.NewGuid() + ".zip");
+                using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+                foreach (string name in names) using (var stream = new StreamWriter(zip.CreateEntry(name).Open())) stream.Write(name);
+                return path;
+            }
+            string good = Package("app/DraneRa.dll"), bad = Package("first.dll", "app/../../escape.dll");
+            AppUpdates.Extract(good, Path.Combine(folder, "good"));
+            Assert.Equal("app/DraneRa.dll", File.ReadAllText(Path.Combine(folder, "good", "app", "DraneRa.dll")));
+            Assert.Equal("更新包结构无效", Assert.Throws<Exception>(() => AppUpdates.Extract(bad, Path.Combine(folder, "bad"))).Message);
+            Assert.False(Directory.Exists(Path.Combine(folder, "bad")) && Directory.EnumerateFileSystemEntries(Path.Combine(folder, "bad")).Any());
+            Assert.False(File.Exists(Path.Combine(folder, "escape.dll")));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
 }
