@@ -81,13 +81,13 @@ internal static class RefreshSmoke
                     byte[] reply = JsonSerializer.SerializeToUtf8Bytes(new
                     {
                         app = "dranera",
-                        protocol = 1,
+                        version = 1,
                         type = "offer",
                         nonce = json.RootElement.GetProperty("nonce").GetString(),
-                        id = "8c4493fc-cb43-4eb8-9256-123456789abc",
-                        name = "我的小米手机",
+                        deviceId = "8c4493fc-cb43-4eb8-9256-123456789abc",
+                        alias = "我的小米手机",
                         model = "Xiaomi 14 Pro",
-                        wsPort = 8765
+                        port = 8765
                     });
                     await udp.SendAsync(reply, packet.RemoteEndPoint, stop.Token);
                 }
