@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Windows;
 
 namespace DraneRa;
@@ -6,21 +7,28 @@ internal static class Program
 {
     /// No arguments starts the app; the --smoke-* arguments run one self-check and return its exit code.
     [STAThread]
-    private static int Main(string[] args)
+    private static int Main(string[] args) => args.Length > 0 ? SelfCheck(args) : Start();
+
+    internal static int SelfCheck(string[] args)
     {
         string Argument() => args.Length > 1 ? args[1] : throw new ArgumentException($"{args[0]} needs a path");
-        if (args.Length > 0)
-            return args[0] switch
-            {
-                "--smoke-sync" => SyncSmoke.Run(),
-                "--smoke-update" => UpdateSmoke.Run(Argument()),
-                "--smoke-fixture" => FixtureSmoke.RunAsync(Argument()).GetAwaiter().GetResult(),
-                "--smoke-finder" => FinderSmoke.Run(Argument()),
-                "--smoke-tray" => FinderSmoke.Run(Argument(), true),
-                "--smoke-refresh" => RefreshSmoke.Run(Argument()),
-                "--smoke-styles" => NotificationStyleSmoke.Run(Argument()),
-                _ => throw new ArgumentException("未知参数：" + args[0]),
-            };
+        return args[0] switch
+        {
+            "--smoke-sync" => SyncSmoke.Run(),
+            "--smoke-update" => UpdateSmoke.Run(Argument()),
+            "--smoke-fixture" => FixtureSmoke.RunAsync(Argument()).GetAwaiter().GetResult(),
+            "--smoke-finder" => FinderSmoke.Run(Argument()),
+            "--smoke-tray" => FinderSmoke.Run(Argument(), true),
+            "--smoke-refresh" => RefreshSmoke.Run(Argument()),
+            "--smoke-styles" => NotificationStyleSmoke.Run(Argument()),
+            _ => throw new ArgumentException("未知参数：" + args[0]),
+        };
+    }
+
+    // Kept out of SelfCheck, so the checks that touch no WPF type run without the desktop framework.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int Start()
+    {
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         var window = new MainWindow(new StateStore(), ct => Discovery.SearchAsync(ct));
         window.Show();

@@ -3,5 +3,5 @@ namespace DraneRa.Tests;
 public class InboxTests
 {
     [Fact]
-    public void SyncSmokePasses() => Assert.Equal(0, SyncSmoke.Run());
+    public void SyncSelfCheckPasses() => Assert.Equal(0, Program.SelfCheck(["--smoke-sync"]));
 }

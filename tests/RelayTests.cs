@@ -12,11 +12,11 @@ public class RelayTests
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         using var relay = PhoneRelay.Start(folder);
-        Assert.Equal(0, await FixtureSmoke.RunAsync(folder));
+        Assert.Equal(0, await Task.Run(() => Program.SelfCheck(["--smoke-fixture", folder])));
     }
 
     [Fact]
-    public async Task PairingRefusesBadCodesAndRevokedTokensNoLongerLink()
+    public async Task PairingRefusesBadCodesAndUnpairingEndsTheTokenAndThePeer()
     {
         using var relay = PhoneRelay.Start(Directory.CreateTempSubdirectory().FullName);
         using var timeout = new CancellationTokenSource(20_000);
@@ -27,11 +27,16 @@ public class RelayTests
         Assert.Equal("配对码错误", (await Assert.ThrowsAsync<Exception>(() => RelayConnection.PairAsync(phone, "123456", ct))).Message);
 
         var token = await RelayConnection.PairAsync(phone, "654321", ct);
-        using (var link = new RelayConnection(phone, token))
+        var peers = Path.Combine(Directory.CreateTempSubdirectory().FullName, "peers.json");
+        var store = new StateStore(peers);
+        store.Remember(phone, token);
+        using (var link = new RelayConnection(phone, store.Token(phone.DeviceId)))
         {
             await link.ConnectAsync(ct);
             await link.RevokeAsync(ct);
         }
+        store.Forget(phone.DeviceId);
+        Assert.Empty(new StateStore(peers).Peers);
         using var again = new RelayConnection(phone, token);
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => again.ConnectAsync(ct));
     }

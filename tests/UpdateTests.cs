@@ -5,8 +5,15 @@ namespace DraneRa.Tests;
 public class UpdateTests
 {
     [Fact]
-    public void UpdateSmokePassesOnTheSignedManifest() =>
-        Assert.Equal(0, UpdateSmoke.Run(Path.Combine(AppContext.BaseDirectory, "data", "update-manifest.json")));
+    public void UpdateSelfCheckPassesOnTheSignedManifest() =>
+        Assert.Equal(0, Program.SelfCheck(["--smoke-update", Path.Combine(AppContext.BaseDirectory, "data", "update-manifest.json")]));
+
+    [Fact]
+    public void MalformedEnvelopesFailVerification()
+    {
+        foreach (var raw in new[] { "not json", "{\"body\":\"e30=\"}", "{\"body\":\"%%\",\"signature\":\"AA==\"}", "[]" })
+            Assert.Equal("更新签名验证失败", Assert.Throws<Exception>(() => AppUpdates.Verify(System.Text.Encoding.UTF8.GetBytes(raw))).Message);
+    }
 
     [Fact]
     public void ExtractUnpacksAGoodPackageAndWritesNothingOfABadOne()
