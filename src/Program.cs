@@ -1,3 +1,4 @@
+using System.Net;
 using System.Runtime.CompilerServices;
 using System.Windows;
 
@@ -30,7 +31,9 @@ internal static class Program
     private static int Start()
     {
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        var window = new MainWindow(new StateStore(), ct => Discovery.SearchAsync(ct));
+        // DRANERA_DISCOVERY points the search at one address instead of the LAN, e.g. 127.0.0.1 for the phone relay stand-in.
+        var target = Environment.GetEnvironmentVariable("DRANERA_DISCOVERY") is { Length: > 0 } address ? IPAddress.Parse(address) : null;
+        var window = new MainWindow(new StateStore(), ct => Discovery.SearchAsync(ct, target));
         window.Show();
         return app.Run();
     }

@@ -1,8 +1,9 @@
 // Stands in for the phone app's relay: two phones, 工作手机 at 127.0.0.1 and 个人手机 at 127.0.0.2,
 // each with its own HTTP port, answering discovery on UDP 8764, pairing with code 654321, proving
 // its identity, streaming messages over a WebSocket and taking text and find-phone requests.
-// A file handshake in <folder> drives it (FixtureSmoke): the file "command" (reset, push, report,
-// move) is carried out, then "done-<command>" is written.
+// A file handshake in <folder> drives it (FixtureSmoke): the file "command" (reset, push, code,
+// report, move) is carried out, then "done-<command>" is written. push sends each phone's linked
+// desktops a text, code a fresh six-digit verification code.
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -297,9 +298,13 @@ public sealed class PhoneRelay : IDisposable
                 DropRevokedLinks();
                 break;
             case "push":
+            case "code":
                 foreach (var phone in Phones)
                 {
-                    var message = new Message(Guid.NewGuid().ToString(), "text", phone.Alias + "发送的文本", phone.Alias, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                    var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                    var message = command == "push"
+                        ? new Message(Guid.NewGuid().ToString(), "text", phone.Alias + "发送的文本", phone.Alias, now)
+                        : new Message(Guid.NewGuid().ToString(), "otp", RandomNumberGenerator.GetInt32(1_000_000).ToString("D6"), "短信验证码", now);
                     Link[] links;
                     lock (gate) { phone.Messages.Add(message); links = [.. phone.Links]; }
                     foreach (var link in links) await Send(link, new { type = "message", messages = new[] { message } });
