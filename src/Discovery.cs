@@ -56,9 +56,9 @@ public static class Discovery
                 // offer is skipped.
                 if (!Guid.TryParse(id, out _) || port is < 1024 or > 65535)
                     continue;
-                var alias = root.GetProperty("alias").GetString()!;
-                var model = root.GetProperty("model").GetString()!;
-                if (alias.Length is < 1 or > 40 || model.Length > 128)
+                var alias = root.GetProperty("alias").GetString();
+                var model = root.GetProperty("model").GetString();
+                if (alias is null || model is null || alias.Length is < 1 or > 40 || model.Length > 128)
                     continue;
                 var source = result.RemoteEndPoint.Address;
                 var bytes = source.GetAddressBytes();
@@ -75,6 +75,7 @@ public static class Discovery
             catch (JsonException) { }
             catch (KeyNotFoundException) { }
             catch (InvalidOperationException) { }
+            catch (FormatException) { }
         }
         return devices.Values.ToList();
     }

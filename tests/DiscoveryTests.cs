@@ -16,10 +16,11 @@ public class DiscoveryTests
             var request = await phone.ReceiveAsync();
             string nonce = JsonDocument.Parse(request.Buffer).RootElement.GetProperty("nonce").GetString()!;
             string good = Guid.NewGuid().ToString();
-            object Offer(string deviceId, string alias = "工作手机", int port = 8765, string? ownNonce = null) =>
+            object Offer(string deviceId, string? alias = "工作手机", long port = 8765, string? ownNonce = null) =>
                 new { app = "dranera", version = 1, type = "offer", nonce = ownNonce ?? nonce, deviceId, alias, model = "Pixel", port };
             foreach (var offer in new[] { Offer(good), Offer(good, port: 9000), Offer(Guid.NewGuid().ToString(), ownNonce: "stale"),
-                Offer("not-a-guid"), Offer(Guid.NewGuid().ToString(), port: 80), Offer(Guid.NewGuid().ToString(), new string('长', 41)) })
+                Offer("not-a-guid"), Offer(Guid.NewGuid().ToString(), port: 80), Offer(Guid.NewGuid().ToString(), new string('长', 41)),
+                Offer(Guid.NewGuid().ToString(), alias: null), Offer(Guid.NewGuid().ToString(), port: 1L << 40) })
                 await phone.SendAsync(JsonSerializer.SerializeToUtf8Bytes(offer), request.RemoteEndPoint);
             await phone.SendAsync("{"u8.ToArray(), request.RemoteEndPoint);
         });
