@@ -116,7 +116,7 @@ public static class OnlineListener
             try
             {
                 using var udp = new System.Net.Sockets.UdpClient(System.Net.Sockets.AddressFamily.InterNetwork); udp.Client.ExclusiveAddressUse = false;
-                udp.Client.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.IpTimeToLive, true);
+                udp.Client.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress, true);
                 udp.Client.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Any, port));
                 var recent = new Dictionary<string, long>();
                 while (!ct.IsCancellationRequested)
