@@ -12,8 +12,8 @@ public static class Discovery
     {
         // The limited broadcast is always sent first, even when no interface qualifies.
         yield return IPAddress.Broadcast;
-        foreach (var interface_ in NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up && (n.NetworkInterfaceType == NetworkInterfaceType.Ethernet || n.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)))
-            foreach (var unicast in interface_.GetIPProperties().UnicastAddresses.Where(u => u.Address.AddressFamily == AddressFamily.InterNetwork))
+        foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up && (n.NetworkInterfaceType == NetworkInterfaceType.Ethernet || n.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)))
+            foreach (var unicast in adapter.GetIPProperties().UnicastAddresses.Where(u => u.Address.AddressFamily == AddressFamily.InterNetwork))
             {
                 var address = unicast.Address.GetAddressBytes();
                 var mask = unicast.IPv4Mask.GetAddressBytes();
