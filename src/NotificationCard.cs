@@ -66,13 +66,13 @@ internal sealed class NotificationCard : Grid
         var content = new Grid { Margin = new Thickness(theme.Id == "pixel" ? 24 : 18, 9, 16, 14) }; content.RowDefinitions.Add(new() { Height = new(32) }); content.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) }); content.RowDefinitions.Add(new() { Height = new(24) });
         layers.Children.Add(content);
         var header = new Grid(); header.ColumnDefinitions.Add(new()); header.ColumnDefinitions.Add(new() { Width = new(30) }); content.Children.Add(header);
-        var source1 = Text($"{phone} · {source}", 12, B(theme.Id == "industrial" ? "#34372A" : theme.Muted), "Microsoft YaHei UI"); source1.ToolTip = $"{phone} · {source}";
-        if (theme.Id == "terminal") source1.Margin = new(44, 0, 0, 0);
-        header.Children.Add(source1);
+        var sourceText = Text($"{phone} · {source}", 12, B(theme.Id == "industrial" ? "#34372A" : theme.Muted), "Microsoft YaHei UI"); sourceText.ToolTip = $"{phone} · {source}";
+        if (theme.Id == "terminal") sourceText.Margin = new(44, 0, 0, 0);
+        header.Children.Add(sourceText);
         CloseButton = PlainButton(Text("×", 21, B(theme.Id == "industrial" ? "#34372A" : theme.Muted), "Segoe UI"), "关闭验证码通知"); CloseButton.Width = 30; CloseButton.Height = 30; CloseButton.ToolTip = "关闭通知"; Grid.SetColumn(CloseButton, 1); header.Children.Add(CloseButton);
         var codeText = Text(code, theme.Id == "paper" ? 38 : 40, B(theme.Accent), theme.Typeface); codeText.FontWeight = theme.Id is "classic" or "coral" or "industrial" ? FontWeights.SemiBold : FontWeights.Normal;
         // The pixel font only knows 0 to 9, so any other character falls back to the text block.
-        var row = theme.Id == "pixel" && code.All(char.IsAsciiDigit) ? PixelDigits(code, theme.Accent) : (FrameworkElement)codeText;
+        var row = theme.Id == "pixel" && code.All(char.IsAsciiDigit) ? PixelDigits(code, theme.Accent) : codeText;
         if (theme.Id == "neon") codeText.Effect = new DropShadowEffect { Color = (Color)ColorConverter.ConvertFromString(theme.Accent), BlurRadius = 12, ShadowDepth = 0, Opacity = .3 };
         var codeHost = new Viewbox { Child = row, Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly, HorizontalAlignment = theme.Id is "aurora" or "paper" or "mint" ? HorizontalAlignment.Center : HorizontalAlignment.Left, Margin = new(0, 3, 0, 3) };
         CopyButton = PlainButton(codeHost, "复制验证码 " + code); CopyButton.ToolTip = "点击复制验证码"; Grid.SetRow(CopyButton, 1); content.Children.Add(CopyButton);
