@@ -48,7 +48,7 @@ internal sealed class FinderFixture : IDisposable
             var request = context.Request;
             using var reader = new StreamReader(request.InputStream);
             var body = await reader.ReadToEndAsync();
-            object body2;
+            object reply;
             if (request.Url!.AbsolutePath == "/api/verify-device")
             {
                 using var document = JsonDocument.Parse(body);
@@ -58,9 +58,9 @@ internal sealed class FinderFixture : IDisposable
                 // the device id and the caller's challenge, so a client can check the device holds
                 // the paired token.
                 var mac = HMACSHA256.HashData(key, Encoding.UTF8.GetBytes($"dranera/v1:{Device.DeviceId}:{challenge}"));
-                body2 = new { deviceId = Device.DeviceId, proof = Convert.ToHexString(mac).ToLowerInvariant() };
+                reply = new { deviceId = Device.DeviceId, proof = Convert.ToHexString(mac).ToLowerInvariant() };
             }
-            else if (request.Headers["Cookie"] != $"relay={Token}") { context.Response.StatusCode = 401; body2 = new { error = "cookie" }; }
+            else if (request.Headers["Cookie"] != $"relay={Token}") { context.Response.StatusCode = 401; reply = new { error = "cookie" }; }
             else if (request.IsWebSocketRequest)
             {
                 using var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
@@ -79,7 +79,7 @@ internal sealed class FinderFixture : IDisposable
                 // Delay and Error let the tests simulate slow phones and failing or unauthorised
                 // replies.
                 if (Delay > 0) await Task.Delay(Delay, lifetime.Token);
-                if (Error != 0) { context.Response.StatusCode = Error; body2 = new { error = "fixture" }; }
+                if (Error != 0) { context.Response.StatusCode = Error; reply = new { error = "fixture" }; }
                 else
                 {
                     if (request.HttpMethod == "POST")
@@ -91,12 +91,12 @@ internal sealed class FinderFixture : IDisposable
                         else throw new Exception("Unexpected action");
                     }
                     // The expiry is 30 seconds from now while ringing and 0 otherwise.
-                    body2 = new { ringing = Ringing, sound = Ringing, vibrating = Ringing,
+                    reply = new { ringing = Ringing, sound = Ringing, vibrating = Ringing,
                         expiresAt = Ringing ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 30000 : 0L };
                 }
             }
-            else { context.Response.StatusCode = 404; body2 = new { }; }
-            var bytes = JsonSerializer.SerializeToUtf8Bytes(body2);
+            else { context.Response.StatusCode = 404; reply = new { }; }
+            var bytes = JsonSerializer.SerializeToUtf8Bytes(reply);
             context.Response.ContentType = "application/json";
             context.Response.ContentLength64 = bytes.Length;
             await context.Response.OutputStream.WriteAsync(bytes);
