@@ -25,7 +25,7 @@ internal static class FixtureSmoke
         var tokenB = await RelayConnection.PairAsync(b, "654321", ct);
         // A second pairing of the same phone yields an independent token, used later as a separate
         // desktop client for phone A.
-        var secondPinCode = await RelayConnection.PairAsync(a, "654321", ct);
+        var secondToken = await RelayConnection.PairAsync(a, "654321", ct);
         var state = new StateStore(Path.Combine(directory, "peers.json"));
         state.Remember(a, tokenA);
         state.Remember(b, tokenB);
@@ -42,7 +42,7 @@ internal static class FixtureSmoke
         // alias plus OS.
         using var desktop1A = new RelayConnection(a, state.Token(a.DeviceId), () => state.Sender);
         using var desktop1B = new RelayConnection(b, state.Token(b.DeviceId));
-        using var desktop2A = new RelayConnection(a, secondPinCode);
+        using var desktop2A = new RelayConnection(a, secondToken);
         var received = new System.Collections.Concurrent.ConcurrentDictionary<string, IReadOnlyList<RelayMessage>>();
         desktop1A.Snapshot += (_, items) => received["1a"] = items;
         desktop1B.Snapshot += (_, items) => received["1b"] = items;
@@ -62,8 +62,8 @@ internal static class FixtureSmoke
         if (!report.RootElement.GetProperty("aReceivedDesktop").GetBoolean() || !report.RootElement.GetProperty("bReceivedDesktop").GetBoolean() || report.RootElement.GetProperty("aDesktopEcho").GetBoolean() || report.RootElement.GetProperty("bDesktopEcho").GetBoolean()) throw new Exception("Directional routing failed");
         if (received.Values.SelectMany(x => x).Any(m => m.Text == "桌面定向发送")) throw new Exception("Desktop-to-desktop leak");
         await Command("move");
-        var found2 = await Discovery.SearchAsync(ct, IPAddress.Loopback);
-        var rediscovered = found2.Single(d => d.DeviceId == a.DeviceId);
+        var foundAfterMove = await Discovery.SearchAsync(ct, IPAddress.Loopback);
+        var rediscovered = foundAfterMove.Single(d => d.DeviceId == a.DeviceId);
         if (rediscovered.Address != "127.0.0.2") throw new Exception("IP change not discovered");
         // Reconnects with the stored token and no pairing code after the phone moved to a new
         // address.
