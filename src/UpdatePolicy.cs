@@ -9,7 +9,7 @@ internal sealed class UpdatePolicy
     /// A reminder is allowed for a different version, when none was given yet,
     /// when the clock went backwards, or once 24 hours have passed.
     public bool MayRemind(long now, string version) =>
-        version != RemindedVersion || RemindedAt <= 0 || now < RemindedAt || !(now - RemindedAt < 86_400_000L);
+        version != RemindedVersion || RemindedAt <= 0 || now < RemindedAt || now - RemindedAt >= 86_400_000L;
 
     public string RemindedVersion { get; set; } = "";
 }
