@@ -20,9 +20,7 @@ static class UpdateSmoke
         var raw = File.ReadAllBytes(manifest);
         using (var doc = AppUpdates.Verify(raw))
         {
-            var envelope = doc.RootElement;
-            envelope = envelope.GetProperty("channel");
-            if (envelope.GetString() != "wifi")
+            if (doc.RootElement.GetProperty("channel").GetString() != "wifi")
             {
                 throw new Exception("Wrong channel");
             }
@@ -31,9 +29,7 @@ static class UpdateSmoke
         // The tampered manifest keeps the genuine signature but swaps in a different body, so it
         // must fail verification.
         var body = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"channel\":\"cloud\"}"));
-        var tamperedEnvelope = document.RootElement;
-        tamperedEnvelope = tamperedEnvelope.GetProperty("signature");
-        var tampered = JsonSerializer.SerializeToUtf8Bytes(new { body, signature = tamperedEnvelope.GetString() });
+        var tampered = JsonSerializer.SerializeToUtf8Bytes(new { body, signature = document.RootElement.GetProperty("signature").GetString() });
         try
         {
             using var _ = AppUpdates.Verify(tampered);
@@ -50,8 +46,8 @@ static class UpdateSmoke
             {
                 // The entry name climbs out of the target folder; Extract must refuse it before
                 // writing anything outside temp.
-                using var s = zip.CreateEntry("../escape.dll").Open();
-                s.WriteByte(1);
+                using var entry = zip.CreateEntry("../escape.dll").Open();
+                entry.WriteByte(1);
             }
             try { AppUpdates.Extract(bad, temp); throw new InvalidOperationException("Traversal accepted"); }
             catch (Exception ex) when (ex.Message == "更新包结构无效") { }
