@@ -141,12 +141,11 @@ internal static class NotificationStyleSmoke
                 CaptureWindow(picker, Path.Combine(directory, "picker-random.png"));
                 picker.Width = 720; picker.Height = 500; picker.UpdateLayout(); CaptureWindow(picker, Path.Combine(directory, "random-compact.png"));
                 picker.Close();
-                var json = Path.ChangeExtension(peers, "settings.json");
                 // Unknown style ids fall back to random.
-                File.WriteAllText(json, "{\"notifications\":false,\"notificationStyle\":\"future-style\"}");
+                File.WriteAllText(settingsFile, "{\"notifications\":false,\"notificationStyle\":\"future-style\"}");
                 Assert(new StateStore(peers).NotificationStyle == "random", "Unknown theme fallback");
                 // Settings without a notificationStyle key also read as random.
-                File.WriteAllText(json, "{\"notifications\":true}");
+                File.WriteAllText(settingsFile, "{\"notifications\":true}");
                 Assert(new StateStore(peers).NotificationStyle == "random", "Older settings migration");
                 for (int round = 0; round < 3; round++)
                 {
